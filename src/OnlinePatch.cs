@@ -56,7 +56,7 @@ public static class OnlinePatch {
         return u.GetLeftPart(UriPartial.Authority)+"/";
     }
     static Uri Address(string baseUrl,string path){ return new Uri(baseUrl+path); }
-    static string SHA(byte[] b){ using(SHA256 a=SHA256.Create()) return BitConverter.ToString(a.ComputeHash(b)).Replace("-",""); }
+    internal static string SHA(byte[] b){ using(SHA256 a=SHA256.Create()) return BitConverter.ToString(a.ComputeHash(b)).Replace("-",""); }
     public static UpdateOffer Check(string root,IPatchTransport transport){
         StartupManifest config=LauncherState.ReadStartup(root,LauncherState.PublicKey()); if(String.IsNullOrEmpty(config.PublicBaseUrl)) throw new InvalidOperationException("HTTPS_NOT_CONFIGURED"); string baseUrl=ValidateBase(config.PublicBaseUrl);
         byte[] indexBytes=transport.Get(Address(baseUrl,IndexPath),65536), sig=transport.Get(Address(baseUrl,SignaturePath),4096);

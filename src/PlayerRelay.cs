@@ -34,7 +34,7 @@ namespace LanvaVan {
             PlayerRelay relay = null;
             try {
                 // Bind the loopback listeners before reporting a first start.
-                relay = new PlayerRelay(LocalLogin, LocalGame, IPAddress.Parse("203.0.113.10"), 23100, 26102, 300, log, true);
+                relay = new PlayerRelay(LocalLogin, LocalGame, IPAddress.Parse(TestChannel.InternetHost("203.0.113.10")), 23100, 26102, 300, log, true);
                 relay.ownership = ownership; ownership.Started(); relay.Record("RELAY_STARTED");
                 return relay;
             } catch (SocketException) { if (relay != null) relay.Dispose(); else ownership.Dispose(); throw new RelayStatusException("RELAY_PORT_OCCUPIED_BY_FOREIGN_PROCESS"); }

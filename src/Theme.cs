@@ -29,7 +29,11 @@ public static class Theme {
     /// Returns a clone so that callers can dispose their copy without disposing the shared icon.
     /// </summary>
     public static Icon AppIcon(){ return (Icon)icon.Clone(); }
-    public static Font Font(float size,FontStyle style=FontStyle.Regular){ return new Font(fonts.Families[0],size,style,GraphicsUnit.Pixel); }
+    /// <summary>
+    /// Mono's libgdiplus cannot measure a font of a private collection (its font map keeps the fonts
+    /// it saw before they were added), so there the same family is asked for by name.
+    /// </summary>
+    public static Font Font(float size,FontStyle style=FontStyle.Regular){ Font f=new Font(fonts.Families[0],size,style,GraphicsUnit.Pixel); try{ if(f.Height>0) return f; }catch(ArgumentException){} f.Dispose(); return new Font(fonts.Families[0].Name,size,style,GraphicsUnit.Pixel); }
     public static DialogResult Dialog(IWin32Window owner,string text,string title,MessageBoxButtons buttons=MessageBoxButtons.OK,MessageBoxIcon icon=MessageBoxIcon.None){
         using(Form f=new Form{Text=title,Width=600,Height=280,StartPosition=FormStartPosition.CenterParent,BackColor=Color.FromArgb(29,27,25),ForeColor=Color.Beige,Font=Font(18,FontStyle.Regular),MinimizeBox=false,MaximizeBox=false,FormBorderStyle=FormBorderStyle.FixedDialog}){
             f.Icon=AppIcon();
