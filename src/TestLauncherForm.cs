@@ -21,7 +21,7 @@ namespace LanvaVan {
     private readonly ProgressBar progress=new ProgressBar{Dock=DockStyle.Bottom,Height=14};
     private readonly FlowLayoutPanel buttons=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=110};
     private readonly GoldButton play=new GoldButton{Text="เข้าเกม",Primary=true,Width=170,Height=48,Enabled=false}, stop=new GoldButton{Text="ยกเลิก",Width=120,Height=48,Enabled=false};
-    private CancellationTokenSource cancel=new CancellationTokenSource();
+    private CancellationTokenSource cancel;
     private bool ready;
 
     public TestLauncherForm(bool internet) {
