@@ -30,7 +30,8 @@ namespace LanvaVan {
       Controls.Add(news); Controls.Add(status); Controls.Add(state); Controls.Add(buttons); Controls.Add(progress);
       Add(play,Play); Add(new GoldButton{Text="อัปเดต"},UpdateGame); Add(new GoldButton{Text="ซ่อมไฟล์"},()=>Repair(null));
       Add(new GoldButton{Text="ซ่อมจากแผ่นติดตั้ง"},()=>{ using(var pick=new FolderBrowserDialog{Description="เลือกโฟลเดอร์แผ่นติดตั้งเกม"}) return pick.ShowDialog(this)==DialogResult.OK?Repair(pick.SelectedPath):Task.FromResult(0); });
-      Add(new GoldButton{Text="สมัครสมาชิก"},()=>{ Process.Start(RuntimeProfile.Resolve(TestChannel.Config(root),internet).Registration); return Task.FromResult(0); });
+      // Mono cannot open a web address through the shell, so on Unix the desktop's xdg-open gets it.
+      Add(new GoldButton{Text="สมัครสมาชิก"},()=>{ string address=RuntimeProfile.Resolve(TestChannel.Config(root),internet).Registration; if(Environment.OSVersion.Platform==PlatformID.Unix) Process.Start("xdg-open",address); else Process.Start(address); return Task.FromResult(0); });
       // Cancel stays usable while an action runs; it cancels the scan, update or repair.
       buttons.Controls.Add(stop); stop.Click+=(s,e)=>cancel.Cancel();
       Shown+=async(s,e)=>await Run(()=>Task.FromResult(0));

@@ -14,6 +14,12 @@ namespace LanvaVan.Tests {
                 Assert.False(Kit.Button(form, "เข้าเกม").Enabled);
             }
         }
+        [Fact] public void RegisterHandsTheConfigsAddressAndInInternetTestTheInternetAddressToTheBrowser() {
+            new Release("1.0.0-test", A).InstallAt(Kit.Root, Kit.Temp()); string record = Path.Combine(Path.GetTempPath(), "xdg-open.txt"); File.Delete(record);
+            var expected = new[] { "https://updates.test/register", "https://registration.example/register" };
+            for (int i = 0; i < 2; i++) { using (var form = Kit.Open(new TestLauncherForm(i == 1))) Kit.Click(form, "สมัครสมาชิก"); Kit.Until(() => File.Exists(record) && File.ReadAllLines(record).Length == i + 1, 10); }
+            Assert.Equal(expected, File.ReadAllLines(record));
+        }
         [Fact] public void UpdateInstallsTheNewerSignedReleaseAndTheCheckFindsItConsistent() {
             string game = Kit.Temp(); new Release("1.0.0-test", A).InstallAt(Kit.Root, game); new Release("1.1.0-test", B).Publish();
             using (var form = Kit.Open(new TestLauncherForm(false))) {
