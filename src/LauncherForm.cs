@@ -27,7 +27,7 @@ namespace LanvaVan {
       Add("อัปเดตเกม",UpdateFiles); Add("ตรวจสอบไฟล์",async()=>{await LoadManifest();CheckFiles();}); Add("ซ่อมไฟล์",UpdateFiles);
       // The manifest is reloaded first. The game starts only if the client is not running, no
       // update journal remains and every listed file matches.
-      Add("เข้าเกม",async()=>{await LoadManifest(); if(PatchCore.ClientRunning()) throw new InvalidOperationException("CLIENT_RUNNING"); if(File.Exists(Path.Combine(root,".patch","journal.json"))) throw new InvalidOperationException("กรุณาซ่อมไฟล์เพื่อกู้คืนการอัปเดตที่ค้างอยู่"); if(manifest.FILES.Any(e=>!PatchCore.Matches(root,e))) throw new InvalidOperationException("REPAIR_REQUIRED"); var s=PatchCore.LaunchContract(root,manifest); Process.Start(s); status.Text="เปิดเกมแล้ว";});
+      Add("เข้าเกม",async()=>{await LoadManifest(); if(PatchCore.ClientRunning()) throw new InvalidOperationException("CLIENT_RUNNING"); if(File.Exists(Path.Combine(root,".patch","journal.json"))) throw new InvalidOperationException("กรุณาซ่อมไฟล์เพื่อกู้คืนการอัปเดตที่ค้างอยู่"); if(manifest.FILES.Any(e=>!PatchCore.Matches(root,e))) throw new InvalidOperationException("REPAIR_REQUIRED"); var s=PatchCore.LaunchContract(root,manifest); using(Process.Start(s)){} status.Text="เปิดเกมแล้ว";});
     }
 
     private void Add(string text,Func<Task> action) {

@@ -69,7 +69,7 @@ namespace LanvaVan {
             ThreadPool.QueueUserWorkItem(_ => {
                 while (true) {
                     Socket client;
-                    try { client = listener.AcceptSocket(); } catch (SocketException) { return; } catch (ObjectDisposedException) { return; }
+                    try { client = listener.AcceptSocket(); } catch (SocketException) { return; } catch (ObjectDisposedException) { return; } catch (InvalidOperationException) { return; }
                     Link link;
                     lock (gate) {
                         // Once the relay is stopped, or 16 links are open, new clients are

@@ -35,15 +35,15 @@ public static class Theme {
     /// </summary>
     public static Font Font(float size,FontStyle style=FontStyle.Regular){ Font f=new Font(fonts.Families[0],size,style,GraphicsUnit.Pixel); try{ if(f.Height>0) return f; }catch(ArgumentException){} f.Dispose(); return new Font(fonts.Families[0].Name,size,style,GraphicsUnit.Pixel); }
     public static DialogResult Dialog(IWin32Window owner,string text,string title,MessageBoxButtons buttons=MessageBoxButtons.OK,MessageBoxIcon icon=MessageBoxIcon.None){
-        using(Form f=new Form{Text=title,Width=600,Height=280,StartPosition=FormStartPosition.CenterParent,BackColor=Color.FromArgb(29,27,25),ForeColor=Color.Beige,Font=Font(18,FontStyle.Regular),MinimizeBox=false,MaximizeBox=false,FormBorderStyle=FormBorderStyle.FixedDialog}){
-            f.Icon=AppIcon();
+        using(Icon appIcon=AppIcon()) using(Font font=Font(18,FontStyle.Regular)) using(Form f=new Form{Text=title,Width=600,Height=280,StartPosition=FormStartPosition.CenterParent,BackColor=Color.FromArgb(29,27,25),ForeColor=Color.Beige,Font=font,MinimizeBox=false,MaximizeBox=false,FormBorderStyle=FormBorderStyle.FixedDialog}){
+            f.Icon=appIcon;
             Label label=new Label{Text=text,Dock=DockStyle.Fill,Padding=new Padding(24),UseCompatibleTextRendering=true}; f.Controls.Add(label);
             FlowLayoutPanel bar=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=60,FlowDirection=FlowDirection.RightToLeft}; f.Controls.Add(bar);
             // RightToLeft flow adds the first button at the right edge, so the No entry lands
             // rightmost and Yes to its left; any value other than YesNo gets a single OK.
             DialogResult[] results=buttons==MessageBoxButtons.YesNo?new[]{DialogResult.No,DialogResult.Yes}:new[]{DialogResult.OK};
             // Escape maps to the No button and Enter to the other one.
-            foreach(DialogResult r in results){ GoldButton b=new GoldButton{Text=r==DialogResult.Yes?"ดำเนินการต่อ":(r==DialogResult.No?"ยกเลิก":"ตกลง"),Width=160,Height=44,Font=Font(18,FontStyle.Regular),DialogResult=r}; bar.Controls.Add(b); if(r==DialogResult.No) f.CancelButton=b; else f.AcceptButton=b; }
+            foreach(DialogResult r in results){ GoldButton b=new GoldButton{Text=r==DialogResult.Yes?"ดำเนินการต่อ":(r==DialogResult.No?"ยกเลิก":"ตกลง"),Width=160,Height=44,Font=font,DialogResult=r}; bar.Controls.Add(b); if(r==DialogResult.No) f.CancelButton=b; else f.AcceptButton=b; }
             return f.ShowDialog(owner);
         }
     }

@@ -67,6 +67,12 @@ namespace LanvaVan.Tests {
                 }
                 Assert.Contains("HANDOFF_PORT_REWRITTEN", File.ReadAllText(Path.Combine(root, "logs", "player-relay.log")));
                 Assert.False(RuntimeProfile.PortOpen("127.0.0.1", PlayerRelay.LocalLogin) || RuntimeProfile.PortOpen("127.0.0.1", PlayerRelay.LocalGame));
+                // Stopped while the accept loop holds a client that it then refuses, so its next accept meets a stopped listener. The test
+                // host swallows what a pool thread throws, so this runs in a plain Mono process (csharp), where it would end the process.
+                string script = Path.Combine(Kit.Temp(), "stop.cs"); File.WriteAllText(script, "LoadAssembly(\"System.Web.Extensions\"); LoadAssembly(@\"" + typeof(PlayerRelay).Assembly.Location + "\");\nusing System.Net.Sockets; using System.Reflection; using System.Threading;\n"
+                    + "var relay = LanvaVan.PlayerRelay.Internet(@\"" + Kit.Temp() + "\"); lock (typeof(LanvaVan.PlayerRelay).GetField(\"gate\", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(relay)) using (var late = new TcpClient()) { late.Connect(\"127.0.0.1\", " + PlayerRelay.LocalLogin + "); Thread.Sleep(300); relay.Dispose(); }\n"
+                    + "Thread.Sleep(1000); System.Console.Write(\"STILL_RUNNING\");");
+                using (var child = Process.Start(new ProcessStartInfo("csharp", "\"" + script + "\"") { UseShellExecute = false, RedirectStandardOutput = true })) Assert.Equal("STILL_RUNNING", child.StandardOutput.ReadToEnd());
             } finally { Environment.SetEnvironmentVariable("INTERNET_TEST_HOST", null); }
         }
         [Fact] public void ConfigIsRefusedForEachBrokenRule() {
