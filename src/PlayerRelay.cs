@@ -24,7 +24,7 @@ namespace LanvaVan {
         public static PlayerRelay Internet(string root) {
             // Require the name to be loopback before taking either listener.
             bool ipv4 = false;
-            foreach (var address in Dns.GetHostAddresses("192.168.2.localhost")) {
+            foreach (var address in Dns.GetHostAddresses(LocalGameName.Name)) {
                 if (address.AddressFamily == AddressFamily.InterNetwork) { if (!address.Equals(IPAddress.Loopback)) throw new IOException("LOCAL_GAME_NAME_NOT_LOOPBACK"); ipv4 = true; }
             }
             if (!ipv4) throw new IOException("LOCAL_GAME_NAME_NO_IPV4");
