@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -97,14 +98,14 @@ public static class OnlinePatch {
         StartupManifest startup=LauncherState.ReadStartup(root,LauncherState.PublicKey());
         Manifest manifest=TestChannel.Load(root,config);
         if(startup.ManifestSHA256!=config.MANIFEST_SHA256 || manifest.VERSION!=startup.Version) throw new InvalidDataException("REPAIR_IDENTITY_REJECTED");
-        var expected=System.Linq.Enumerable.ToDictionary(manifest.FILES,e=>e.PATH);
+        var expected=manifest.FILES.ToDictionary(e=>e.PATH);
         // Each broken entry must match the installed manifest on path, hash and size, so repair
         // can fetch only content that the manifest already names.
         foreach(Entry e in broken) if(!expected.ContainsKey(e.PATH) || expected[e.PATH].SHA256!=e.SHA256 || expected[e.PATH].SIZE!=e.SIZE) throw new InvalidDataException("REPAIR_MANIFEST_MISMATCH");
         string baseUrl=ValidateBase(startup.PublicBaseUrl); int done=0; long bytes=0;
         // The byte total is recomputed on every progress report; bytes counts files already
         // completed.
-        return PatchCore.ApplyValidated(gameRoot,new Manifest{FILES=broken},(e,p)=>{ cancel.ThrowIfCancellationRequested(); transport.Save(Address(baseUrl,"launcher/patches/sha256/"+e.SHA256.ToLowerInvariant()+".bin"),p,e.SIZE,cancel); bytes+=e.SIZE; progress(new ScanProgress{Current=++done,Total=broken.Length,File=e.PATH,Bytes=bytes,TotalBytes=System.Linq.Enumerable.Sum(broken,x=>x.SIZE)}); },PatchCore.ClientRunning,(a,b)=>cancel.ThrowIfCancellationRequested(),null);
+        return PatchCore.ApplyValidated(gameRoot,new Manifest{FILES=broken},(e,p)=>{ cancel.ThrowIfCancellationRequested(); transport.Save(Address(baseUrl,"launcher/patches/sha256/"+e.SHA256.ToLowerInvariant()+".bin"),p,e.SIZE,cancel); bytes+=e.SIZE; progress(new ScanProgress{Current=++done,Total=broken.Length,File=e.PATH,Bytes=bytes,TotalBytes=broken.Sum(x=>x.SIZE)}); },PatchCore.ClientRunning,(a,b)=>cancel.ThrowIfCancellationRequested(),null);
     }
 }
 }
