@@ -30,10 +30,10 @@ namespace LanvaVan {
             processName = Path.GetFileNameWithoutExtension(expectedPath); StartedPid = process.Id; startedUtc = DateTime.UtcNow;
         }
         public ClientLifecycleSnapshot Poll() {
-            bool wrapper = false; int? wrapperCode = null;
+            bool wrapperRunning = false; int? wrapperCode = null;
             // Refresh or ExitCode can throw InvalidOperationException; in that case the wrapper is
             // treated as exited with an unknown code.
-            try { started.Refresh(); wrapper = !started.HasExited; if (!wrapper) wrapperCode = started.ExitCode; } catch (InvalidOperationException) { }
+            try { started.Refresh(); wrapperRunning = !started.HasExited; if (!wrapperRunning) wrapperCode = started.ExitCode; } catch (InvalidOperationException) { }
             var pids = new List<int>();
             foreach (Process candidate in Process.GetProcessesByName(processName)) using (candidate) {
                 // Access to MainModule fails for protected or exiting processes; those candidates
@@ -41,10 +41,10 @@ namespace LanvaVan {
                 try { if (candidate.HasExited) continue; if (Path.GetFullPath(candidate.MainModule.FileName).Equals(expectedPath, StringComparison.OrdinalIgnoreCase)) pids.Add(candidate.Id); }
                 catch (System.ComponentModel.Win32Exception) { } catch (InvalidOperationException) { } catch (ArgumentException) { }
             }
-            if (wrapper && !pids.Contains(StartedPid)) pids.Add(StartedPid);
+            if (wrapperRunning && !pids.Contains(StartedPid)) pids.Add(StartedPid);
             // Once a matching process outlives the wrapper, detached stays true for the life of
             // this object.
-            if (!wrapper && pids.Count > 0) detached = true;
+            if (!wrapperRunning && pids.Count > 0) detached = true;
             string state;
             if (pids.Count > 0) { missingPolls = 0; state = "CLIENT_RUNNING"; }
             else if (DateTime.UtcNow - startedUtc < TimeSpan.FromSeconds(5) || ++missingPolls < 3) state = "CLIENT_STARTING_TRANSITION";

@@ -42,8 +42,8 @@ namespace LanvaVan {
       // Only https is accepted, and any address with embedded user info is refused.
       var u=new Uri(address); if(u.Scheme!="https" || !string.IsNullOrEmpty(u.UserInfo)) throw new InvalidDataException("HTTPS_REQUIRED");
       // Redirects are off, so only the configured host answers.
-      var net=(HttpWebRequest)WebRequest.Create(u); net.AllowAutoRedirect=false; net.Timeout=15000; net.ReadWriteTimeout=15000;
-      using(var response=(HttpWebResponse)net.GetResponse()) using(var stream=response.GetResponseStream()) using(var output=new MemoryStream()) {
+      var request=(HttpWebRequest)WebRequest.Create(u); request.AllowAutoRedirect=false; request.Timeout=15000; request.ReadWriteTimeout=15000;
+      using(var response=(HttpWebResponse)request.GetResponse()) using(var stream=response.GetResponseStream()) using(var output=new MemoryStream()) {
         if(response.StatusCode!=HttpStatusCode.OK) throw new IOException("HTTP_STATUS"); var b=new byte[8192]; int n;
         // The size is checked before writing, so the buffer never grows past maximum.
         while((n=stream.Read(b,0,b.Length))>0) { if(output.Length+n>maximum) throw new IOException("RESPONSE_TOO_LARGE"); output.Write(b,0,n); }

@@ -12,6 +12,6 @@ namespace LanvaVan {
         /// then a u16 w, then w trailing bytes. Only the port is replaced, so the lengths stay
         /// unchanged.
         /// </summary>
-        public static void Rewrite(byte[] payload) { if (payload.Length < 6) throw new IOException("HANDOFF_FORMAT_REJECTED"); int n = payload[0] | (payload[1] << 8); int port = 2 + n; if (port + 4 > payload.Length || Encoding.ASCII.GetString(payload, 2, n) != LocalGameName.Name || (payload[port] | (payload[port+1] << 8)) != 26102) throw new IOException("HANDOFF_TARGET_REJECTED"); int w = payload[port+2] | (payload[port+3] << 8); if (port + 4 + w != payload.Length) throw new IOException("HANDOFF_LENGTH_REJECTED"); payload[port] = (byte)(PlayerRelay.LocalGame & 255); payload[port+1] = (byte)(PlayerRelay.LocalGame >> 8); }
+        public static void Rewrite(byte[] payload) { if (payload.Length < 6) throw new IOException("HANDOFF_FORMAT_REJECTED"); int n = payload[0] | (payload[1] << 8); int portOffset = 2 + n; if (portOffset + 4 > payload.Length || Encoding.ASCII.GetString(payload, 2, n) != LocalGameName.Name || (payload[portOffset] | (payload[portOffset+1] << 8)) != 26102) throw new IOException("HANDOFF_TARGET_REJECTED"); int w = payload[portOffset+2] | (payload[portOffset+3] << 8); if (portOffset + 4 + w != payload.Length) throw new IOException("HANDOFF_LENGTH_REJECTED"); payload[portOffset] = (byte)(PlayerRelay.LocalGame & 255); payload[portOffset+1] = (byte)(PlayerRelay.LocalGame >> 8); }
     }
 }

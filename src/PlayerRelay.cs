@@ -177,7 +177,7 @@ namespace LanvaVan {
             // The stopped flag is set under the same gate as accepts, which makes Dispose safe to
             // call more than once. Links are closed outside the lock because each closing link
             // takes the gate to remove itself.
-            lock (gate) { if (stopped) return; stopped = true; active = new List<Link>(links).ToArray(); }
+            lock (gate) { if (stopped) return; stopped = true; active = links.ToArray(); }
             foreach (var listener in listeners) listener.Stop();
             foreach (var link in active) link.Close();
             // The ownership record is written as STOPPED only after the listeners are closed.
@@ -224,7 +224,7 @@ namespace LanvaVan {
             // FileShare.Read keeps the file locked for as long as this relay lives. A second
             // instance fails to open it here and goes through the compatibility check instead.
             try { result.file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read); }
-            catch (IOException) { int owner0 = PortOwner(PlayerRelay.LocalLogin); if (owner0 != 0 && Compatible(path, owner0)) throw new RelayStatusException("RELAY_ALREADY_RUNNING_COMPATIBLE", owner0); throw new RelayStatusException("RELAY_START_FAILED"); }
+            catch (IOException) { int owner = PortOwner(PlayerRelay.LocalLogin); if (owner != 0 && Compatible(path, owner)) throw new RelayStatusException("RELAY_ALREADY_RUNNING_COMPATIBLE", owner); throw new RelayStatusException("RELAY_START_FAILED"); }
             try {
                 foreach (int port in new[] { PlayerRelay.LocalLogin, PlayerRelay.LocalGame }) { int owner = PortOwner(port); if (owner != 0) Occupied(owner); }
                 using (var process = Process.GetCurrentProcess()) result.record = new RelayOwnerRecord { PID = process.Id, StartTicks = process.StartTime.ToUniversalTime().Ticks, Executable = process.MainModule.FileName, SHA256 = PatchCore.Hash(process.MainModule.FileName), Protocol = Protocol, State = "STARTING" };
